@@ -1,9 +1,7 @@
 using System;
 using System.Text;
 using System.Windows.Forms;
-using IcarosUICore.Domain;
 using IcarosUICore.Interop;
-using IcarosUICore.Properties;
 
 namespace IcarosUICore.Helpers {
     public static class StringHelpers {

@@ -149,14 +149,7 @@ namespace Tests
         [Fact]
         public void ExtractAll_Cancelled_ThrowsAndLeavesNoPartialFile()
         {
-            string zip = Path.Combine(dir, "big.zip");
-            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            using (var s = archive.CreateEntry("big.bin").Open())
-            {
-                var data = new byte[200000];
-                new Random(1).NextBytes(data);
-                s.Write(data, 0, data.Length);
-            }
+            string zip = Zip("big.zip", "big.bin", new string('x', 200000));   // over three 64 KiB buffers
             Assert.Throws<OperationCanceledException>(() => UnarrArchive.ExtractToDirectory(zip, Out, null, new CancellationToken(true)));
 
             var cts = new CancellationTokenSource();

@@ -129,8 +129,11 @@ namespace Tests
             string leftover = Path.Combine(Out, "sub", "x.txt.old-1a2b3c4d");
             Directory.CreateDirectory(Path.GetDirectoryName(leftover));
             File.WriteAllText(leftover, "old");
+            string userFile = Path.Combine(Out, "sub", "notes.old-version.txt");
+            File.WriteAllText(userFile, "mine");
             UnarrArchive.DeleteLeftovers(Out);
             Assert.False(File.Exists(leftover));
+            Assert.True(File.Exists(userFile));
         }
 
         [Fact]

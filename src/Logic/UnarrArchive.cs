@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using IcarosUICore.Localization;
 
@@ -83,7 +84,7 @@ namespace IcarosUICore.Logic
             // folder names. For example, "C:\out" becomes "C:\out\", so "C:\outside\x" is
             // rejected. TrimEnd first avoids a doubled separator.
             string root = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            DeleteLeftovers(root);          // cleans up *.old-* leftovers from a previous extraction
+            DeleteLeftovers(root);          // cleans up *.old-{id} leftovers from a previous extraction
 
             var result = new ExtractResult();
             // The listing pass left the parser at the end of the archive, so it must restart
@@ -124,7 +125,9 @@ namespace IcarosUICore.Logic
             if (!Directory.Exists(root)) return;
             try
             {
-                foreach (var leftover in Directory.EnumerateFiles(root, "*" + LeftoverMarker + "*", SearchOption.AllDirectories))
+                // Only names that end exactly as RemoveExisting makes them: a user's "notes.old-v2.txt" stays.
+                foreach (var leftover in Directory.EnumerateFiles(root, "*" + LeftoverMarker + "*", SearchOption.AllDirectories)
+                                                  .Where(f => Regex.IsMatch(Path.GetFileName(f), Regex.Escape(LeftoverMarker) + "[0-9a-f]{8}$")))
                 {
                     try { File.SetAttributes(leftover, FileAttributes.Normal); File.Delete(leftover); }
                     catch { /* still locked: leave it, next pass tries again */ }
@@ -185,7 +188,7 @@ namespace IcarosUICore.Logic
         {
             File.SetAttributes(path, FileAttributes.Normal);     // read-only would reject the move as well as a delete
             // This appends ".old-" plus the first 8 hex digits of a GUID, e.g. "a.txt" →
-            // "a.txt.old-3f9c0a1b". DeleteLeftovers matches this with "*.old-*".
+            // "a.txt.old-3f9c0a1b". DeleteLeftovers matches exactly this form.
             string leftover = path + LeftoverMarker + Guid.NewGuid().ToString("N").Substring(0, 8);
             File.Move(path, leftover);                           // free the target NOW so the caller can create it
             try { File.Delete(leftover); } catch { /* still locked: swept on a later pass */ }

@@ -1,7 +1,7 @@
 namespace IcarosUICore.BaseClasses
 {
     /// <summary>
-    /// An interface the pages can inherit to force a standardised RestPage implementation
+    /// An interface the pages can inherit to force a standardised ResetPage implementation
     /// </summary>
     public interface IResetablePage
     {

@@ -18,12 +18,9 @@ namespace IcarosUICore.Behaviors
             return (bool)obj.GetValue(IsHighlightedProperty);
         }
 
-        /// <summary>
-        /// Despite its name, the parameter carries the highlight flag.
-        /// </summary>
-        public static void SetIsHighlighted(DependencyObject obj, bool url)
+        public static void SetIsHighlighted(DependencyObject obj, bool isHighlighted)
         {
-            obj.SetValue(IsHighlightedProperty, url);
+            obj.SetValue(IsHighlightedProperty, isHighlighted);
         }
     }
 }
